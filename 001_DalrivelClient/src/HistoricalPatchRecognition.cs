@@ -1,0 +1,99 @@
+namespace Dalrivel.Client;
+/// <summary>
+/// Builds the list of earlier patch releases from a signed file cache plus paged catalog lookups,
+/// capped at 100 entries and remembered per session for 60 minutes.
+/// </summary>
+public sealed class HistoricalPatchRecognition
+{
+  private readonly ReleaseCatalogClient client;
+  private readonly IReleaseHistory history;
+  private readonly string directory;
+  private readonly Dalrivel.Core.AppLog log;
+  private readonly System.Collections.Generic.Dictionary<string,(System.DateTimeOffset ExpiresAt,Dalrivel.Contracts.ReleaseDescriptor[] Value)> session=new();
+  public HistoricalPatchRecognition(ReleaseCatalogClient catalog,IReleaseHistory history,string directory,Dalrivel.Core.AppLog log){client=catalog;this.history=history;this.directory=directory;this.log=log;}
+  public void Invalidate()=>session.Clear();
+  /// <summary>
+  /// Adoption re-fetches the reference from history and insists it names the same release before
+  /// asking the catalog for the descriptor.
+  /// </summary>
+  public async System.Threading.Tasks.Task<Dalrivel.Contracts.ReleaseDescriptor> Authenticate(string gameId,string patchId,string releaseId,System.Threading.CancellationToken ct=default){
+    Dalrivel.Contracts.ReleaseDocuments.Require(Dalrivel.Contracts.ReleaseDocuments.Id(releaseId),"Invalid adoption release identity");
+    var reference=await history.ReleaseReference(releaseId,ct);
+    Dalrivel.Contracts.ReleaseDocuments.Require(reference.ReleaseId==releaseId,"Adoption reference identity differs");
+    return await client.HistoricalPatch(gameId,patchId,reference,ct);
+  }
+  public async System.Threading.Tasks.Task<Dalrivel.Contracts.ReleaseDescriptor[]> Load(string gameId,string patchId,System.Threading.CancellationToken ct=default){
+    var (_,artifact,patch)=await client.Discover(gameId,[new("patch","patch",patchId)],ct);
+    await history.SetRecognitionIdentity(gameId,artifact.GameRevision,ct);
+    // The key includes the game revision, so a new game revision misses earlier session entries
+    // for the same patch.
+    var key=artifact.GameRevision+':'+patchId;
+    if(session.TryGetValue(key,out var remembered)&&remembered.ExpiresAt>System.DateTimeOffset.UtcNow)return remembered.Value;
+    // A cache file that is missing, oversized or fails validation reads as empty rather than
+    // failing the load.
+    var recognized=new System.Collections.Generic.List<Dalrivel.Contracts.ReleaseDescriptor>(Read(System.IO.Path.Combine(directory,patchId+".json"),gameId,patchId));
+    try{
+      var row=await history.PatchRecognition(patchId,ct);
+      // A stored recognition row for another game revision aborts paging; the outer catch then
+      // keeps only the file cache results.
+      if(row is not null&&row.GameRevision!=artifact.GameRevision)throw new System.IO.InvalidDataException("Adoption reference game revision differs");
+      System.Collections.Generic.HashSet<string> seen=new(System.StringComparer.Ordinal);
+      System.Collections.Generic.HashSet<string> pages=new(System.StringComparer.Ordinal);
+      long? created=null;string? cursor=null;
+      for(var page=1;row is not null;page++){
+        ct.ThrowIfCancellationRequested();
+        // Stops runaway paging: at most 500 pages and 100 distinct cursors.
+        if(page>500||pages.Count>=100)throw new System.IO.InvalidDataException("Reference pool page limit");
+        Dalrivel.Contracts.ReleasePage references=await client.ManualPatches(gameId,cursor,created,null,ct);
+        // The first page's Generated value is passed on later requests so all pages come from the
+        // same listing.
+        created=Dalrivel.Contracts.ReleaseDocuments.Int(references.Generated,"References.Generated");
+        if(references.Items.Length==0)break;
+        foreach(var summary in references.Items.Where(v=>v.ProductId==patchId)){
+          // Duplicates and anything past 100 entries are skipped, but paging continues until the
+          // cursor runs out.
+          if(recognized.Count>=100||!seen.Add(summary.ReleaseId))continue;
+          // One release that fails authentication is logged and skipped so the rest of the page
+          // still counts.
+          try{recognized.Add(await Authenticate(gameId,patchId,summary.ReleaseId,ct));}
+          catch(Exception error)when(error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException){
+            log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_release_skipped reason={error.GetType().Name} recovery=signed-cache-or-newer-page");
+          }
+        }
+        if(references.NextCursor is null)break;
+        // A repeated cursor would loop forever, so it is treated as bad data.
+        if(!pages.Add(references.NextCursor))throw new System.IO.InvalidDataException("Reference pool cursor repeated");
+        cursor=references.NextCursor;
+      }
+    }catch(Exception error)when(error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException or System.TimeoutException or System.UnauthorizedAccessException){
+      log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_unavailable reason={error.GetType().Name} recovery=signed-cache-or-current-patch");
+    }
+    try{
+      var immutable=Dalrivel.Contracts.ReleaseDocuments.Canonical(recognized.ToArray());
+      // Writes the cache only when it fits the same 5242880-byte limit that Read enforces.
+      if(immutable.Length<=5242880)
+      {
+        Directory.CreateDirectory(directory);
+        Dalrivel.Contracts.ReleaseDocuments.ReplaceFile(System.IO.Path.Combine(directory,patchId+".json"),immutable);
+      }
+    }
+    catch(Exception error)when(error is System.IO.IOException or System.UnauthorizedAccessException)
+    {log.Write(Dalrivel.Core.LogLevel.Info,"patch.history_cache_failed error="+error.GetType().Name+" recovery=session-only");}
+    // Sorted by release id descending with ordinal comparison before taking the first 100.
+    recognized.Sort((left,right)=>string.CompareOrdinal(right.ReleaseId,left.ReleaseId));
+    var value=recognized.Take(100).ToArray();
+    session[key]=(System.DateTimeOffset.UtcNow.AddMinutes(60),value);
+    return value;
+  }
+  /// <summary>
+  /// Every entry must be a patch for this game and patch id; any mismatch discards the entire file.
+  /// </summary>
+  static Dalrivel.Contracts.ReleaseDescriptor[] Read(string path,string gameId,string patchId){try{
+    if(!System.IO.File.Exists(path))return[];
+    Dalrivel.Contracts.ReleaseDocuments.Require(new System.IO.FileInfo(path).Length<=5242880,"Recognition cache exceeds its limit");
+    var value=Dalrivel.Contracts.ReleaseDocuments.Read<Dalrivel.Contracts.ReleaseDescriptor[]>(System.IO.File.ReadAllBytes(path),5242880);
+    Dalrivel.Contracts.ReleaseDocuments.Require(value.Length<=100,"Recognition history exceeds its limit");
+    foreach(var entry in value){Dalrivel.Contracts.ReleaseDocuments.Validate(entry);Dalrivel.Contracts.ReleaseDocuments.Require(entry.Kind=="patch"&&entry.GameId==gameId&&entry.ProductId==patchId,"Recognition cache identity differs");}
+    return value;
+  }catch(Exception error)when(error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.UnauthorizedAccessException){return [];}}
+}

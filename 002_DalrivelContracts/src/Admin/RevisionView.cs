@@ -1,0 +1,10 @@
+using System;
+using Dalrivel.Contracts.Content;
+using Dalrivel.Contracts.Edit;
+
+namespace Dalrivel.Contracts.Admin;
+
+/// <summary>
+/// Immutable view of one saved page-draft revision; record equality compares all three values.
+/// </summary>
+public sealed record RevisionView(string Revision, DateTimeOffset At, PageDraft Document);

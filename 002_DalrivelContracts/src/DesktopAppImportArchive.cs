@@ -1,0 +1,27 @@
+namespace Dalrivel.Contracts;
+public sealed record DesktopAppImportInspection(DesktopAppImportEnvelope Envelope, string Sha256, long Length, string UpdateSha256, long UpdateLength, string InstallerSha256, long InstallerLength);
+public static class DesktopAppImportArchive
+{
+    public static async Task<DesktopAppImportInspection> Inspect(string path, string updatePath, string installerPath, CancellationToken cancellation = default)
+    {
+        // Only the two named entries are read from the package; the envelope is validated before
+        // anything is written to disk.
+        using var container = await DesktopImportContainer.Open(path, ["app.zip", "setup.exe"], cancellation, true);
+        var envelope = await container.Envelope<DesktopAppImportEnvelope>(cancellation);
+        envelope.Validate();
+        var updateCreated = false;
+        var installerCreated = false;
+        try
+        {
+            var update = await container.Extract("app.zip", updatePath, cancellation);
+            // The installer is extracted only after the update file exists, so the cleanup flags
+            // record exactly which outputs this call created and must remove on failure.
+            updateCreated = true; var installer = await container.Extract("setup.exe", installerPath, cancellation);
+            installerCreated = true;
+            // Extract returns the length first and the hash second, so the tuple items are swapped
+            // into the record's hash-then-length order.
+            return new DesktopAppImportInspection(envelope, container.Sha256, container.Length, update.Item2, update.Item1, installer.Item2, installer.Item1);
+        }
+        catch { if (updateCreated) File.Delete(updatePath); if (installerCreated) File.Delete(installerPath); throw; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dalrivel.Core;
+
+/// <summary>
+/// Log severity, ordered from most to least severe.
+/// </summary>
+public enum LogLevel { Error, Info, Debug }

@@ -1,0 +1,55 @@
+using System.Text.Json;
+
+namespace Dalrivel.Core;
+
+public static class JsonStore {
+    public static readonly JsonSerializerOptions Options = new() {
+        WriteIndented = true, PropertyNameCaseInsensitive = true
+    };
+
+    public static T Read<T>(string path) =>
+        JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options) ??
+            throw new IOException("Invalid data: " + path);
+
+    /// <summary>
+    /// The JSON goes to a sibling temporary file that then replaces the target, so readers see the
+    /// old or the new document, never a partial one.
+    /// </summary>
+    public static void Write<T>(string path, T value) {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        string temporary = path + ".tmp";
+        using (var stream = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None)) {
+            JsonSerializer.Serialize(stream, value, Options);
+            // Flushing to disk before the move keeps a crash from leaving an empty or truncated
+            // file in place.
+            stream.Flush(true);
+        }
+        File.Move(temporary, path, true);
+    }
+}
+
+public sealed class AppLog(string folder) {
+    public LogLevel Level { get; set; } = LogLevel.Info;
+    readonly object gate = new();
+
+    public void Write(LogLevel level, string message) {
+        // A message is written only when its level is at or below the configured Level.
+        if (level > Level) return;
+        lock (gate) {
+            try {
+                Directory.CreateDirectory(folder);
+                string path = Path.Combine(folder, "dalrivel.log");
+                // Past two million bytes the log rolls over to one ".previous" file, overwriting
+                // any older one, so at most two files are kept.
+                if (File.Exists(path) && new FileInfo(path).Length > 2_000_000) {
+                    File.Move(path, path + ".previous", true);
+                }
+                File.AppendAllText(path, $"{DateTimeOffset.Now:O} [{level}] {message}{Environment.NewLine}");
+            }
+            // Logging is opportunistic and must not prevent cleanup or recovery.
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+                System.Diagnostics.Trace.WriteLine("DALRIVEL logging unavailable: " + ex.GetType().Name);
+            }
+        }
+    }
+}
