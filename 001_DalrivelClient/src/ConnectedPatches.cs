@@ -108,7 +108,7 @@ public sealed class ConnectedPatches(ReleaseCatalogClient releases, IReleaseAvai
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
                 {
-                    log.Write(LogLevel.Warn, $"recognition.skipped gameId={game.GameId} error={ex.GetType().Name}");
+                    log.Write(LogLevel.Warning, $"recognition.skipped gameId={game.GameId} error={ex.GetType().Name}");
                 }
             if (candidates.Count == 0) continue;
             foreach (string patchId in game.PatchIds)
@@ -128,7 +128,7 @@ public sealed class ConnectedPatches(ReleaseCatalogClient releases, IReleaseAvai
                     }
                     catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
                     {
-                        log.Write(LogLevel.Warn, $"recognition.skipped gameId={game.GameId} error={ex.GetType().Name}");
+                        log.Write(LogLevel.Warning, $"recognition.skipped gameId={game.GameId} error={ex.GetType().Name}");
                     }
                 }
             }

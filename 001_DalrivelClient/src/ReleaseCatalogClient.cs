@@ -60,7 +60,7 @@ public sealed class ReleaseCatalogClient(IReleaseDocumentSource source, string s
         // The cache is written only after every check and history update has passed; a failure to
         // write it is logged and does not fail the refresh.
         SaveDiscoverySnapshot(catalog);
-        log.Write(LogLevel.Information, $"release.catalog_ready operationId={Guid.NewGuid():N} generation={catalog.Generation} " +
+        log.Write(LogLevel.Info, $"release.catalog_ready operationId={Guid.NewGuid():N} generation={catalog.Generation} " +
             $"games={catalog.Games.Length} offers={catalog.Offers.Length}");
         return catalog;
     }
@@ -84,7 +84,7 @@ public sealed class ReleaseCatalogClient(IReleaseDocumentSource source, string s
         catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or
             JsonException or ArgumentException)
         {
-            log.Write(LogLevel.Information, "release.discovery_cache_unavailable error=" + error.GetType().Name);
+            log.Write(LogLevel.Info, "release.discovery_cache_unavailable error=" + error.GetType().Name);
             return null;
         }
     }
@@ -108,7 +108,7 @@ public sealed class ReleaseCatalogClient(IReleaseDocumentSource source, string s
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
-            log.Write(LogLevel.Information, "release.discovery_cache_write_failed error=" + error.GetType().Name);
+            log.Write(LogLevel.Info, "release.discovery_cache_write_failed error=" + error.GetType().Name);
         }
     }
     private void Record(

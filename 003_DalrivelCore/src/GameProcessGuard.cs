@@ -15,7 +15,7 @@ public static class GameProcessGuard
     {
         // The candidate, companion processes and retained executables are checked together, each
         // name once regardless of case. Null lists count as empty.
-        foreach (string candidate in [catalog.Candidate, ..catalog.CompanionProcesses ?? [], ..retainedExecutables ?? []].Distinct(StringComparer.OrdinalIgnoreCase)) {
+        foreach (string candidate in ((string[])[catalog.Candidate, ..catalog.CompanionProcesses ?? [], ..retainedExecutables ?? []]).Distinct(StringComparer.OrdinalIgnoreCase)) {
             string exact = SafePath.Under(folder, candidate); string name = Path.GetFileNameWithoutExtension(candidate);
             // Lookup by name alone also finds same-named programs elsewhere, so the full path is
             // compared afterwards. Each process object is disposed after its check.

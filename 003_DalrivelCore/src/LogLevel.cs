@@ -3,4 +3,4 @@ namespace Dalrivel.Core;
 /// <summary>
 /// Log severity, ordered from most to least severe.
 /// </summary>
-public enum LogLevel { Error, Info, Debug }
+public enum LogLevel { Error, Warning, Info, Debug }

@@ -4,10 +4,6 @@ namespace Dalrivel.Core;
 
 /// <summary>Immutably identifies one managed game folder covered by removal.</summary>
 public sealed record RemovalGame(string Folder, Catalog Catalog, Receipt Receipt);
-/// <summary>One file that true Windows uninstall is explicitly allowed to delete.</summary>
-public sealed record RemovalDataFile(string Root, ManifestFile File);
-/// <summary>User-safe removal boundary; fields expose no unexplained files.</summary>
-public sealed record DesktopCleanupPlan(string DataRoot, string[] DownloadRoots, RemovalGame[] Games, RemovalDataFile[] Files);
 /// <summary>Removal couldn't safely restore or identify a user-owned item.</summary>
 public sealed class RemovalProblem(string key, string path, Exception? cause = null) : IOException(key, cause) {
   /// <summary>

@@ -1,6 +1,4 @@
 using System;
-using Dalrivel.Contracts.Content;
-using Dalrivel.Contracts.Edit;
 
 namespace Dalrivel.Contracts.Admin;
 
