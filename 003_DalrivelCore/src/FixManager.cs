@@ -252,7 +252,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         // listing them all.
         var dirs = Directory.EnumerateDirectories(folder, ".dalrivel-assets-*").Take(21).ToArray();
         if (dirs.Length > 20) throw new UserFacingException("ErrorWrongReceipt");
-        return dirs.Select(path => ReadReceipt(folder, Path.GetFileName(path)[14..]) ?? throw new UserFacingException("ErrorExistingBackup")).ToArray();
+        return dirs.Select(path => ReadReceipt(folder, Path.GetFileName(path)[17..]) ?? throw new UserFacingException("ErrorExistingBackup")).ToArray();
     }
     private void CheckOtherOwners(string folder)
     {
