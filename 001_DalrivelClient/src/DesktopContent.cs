@@ -35,8 +35,8 @@ public sealed class DesktopContent(PublicContentClient client,string cacheFolder
  private async Task<CachedContent<T>> Fetch<T>(string key,Func<Task<T>> fetch,CancellationToken ct,Action<T>? validate=null)
  {
   var path=Path.Combine(cacheFolder,key+".json");
-  try{var value=await fetch();validate?.Invoke(value);Directory.CreateDirectory(cacheFolder);await File.WriteAllTextAsync(path,JsonSerializer.Serialize(value,Json),ct);return new(value,false);}
-  catch(Exception e) when(e is not OperationCanceledException and not ArgumentException){if(!File.Exists(path))throw;var snapshot=JsonSerializer.Deserialize<T>(await File.ReadAllTextAsync(path,ct),Json)!;validate?.Invoke(snapshot);return new(snapshot,true);}
+  try{var value=await fetch();validate?.Invoke(value);Directory.CreateDirectory(cacheFolder);await File.WriteAllTextAsync(path,JsonSerializer.Serialize(value,Json),ct);return new(value,DateTimeOffset.UtcNow);}
+  catch(Exception e) when(e is not OperationCanceledException and not ArgumentException){if(!File.Exists(path))throw;var snapshot=JsonSerializer.Deserialize<T>(await File.ReadAllTextAsync(path,ct),Json)!;validate?.Invoke(snapshot);return new(snapshot,File.GetLastWriteTimeUtc(path),true);}
  }
  public static PresentationBlock[] Present(ContentDocument document)
  {
@@ -101,6 +101,11 @@ public sealed class DesktopContent(PublicContentClient client,string cacheFolder
 
 public static class DesktopEndpoints
 {
+ /// <summary>
+ /// DALRIVEL_SERVICE_ORIGIN, when set, points the API, static and mirror origins at that one origin
+ /// (a stand-in service on this machine); unset, the shipped hosts stand. Read on every call.
+ /// </summary>
+ private static Uri Origin(string shipped)=>new(Environment.GetEnvironmentVariable("DALRIVEL_SERVICE_ORIGIN") is {Length:>0} origin?origin:shipped);
  public static Uri ManualDownload(string releaseId,string locale)
  {
   // Only the en and ru locales are accepted. The release id is escaped before it is placed in the
@@ -108,13 +113,13 @@ public static class DesktopEndpoints
   if(!ReleaseDocuments.Id(releaseId)||locale is not("en"or"ru"))throw new ArgumentException("Invalid manual download identity");
   return new("https://portal.example/"+locale+"/downloads/"+Uri.EscapeDataString(releaseId));
  }
- public static ProblemReportClient CreateReports()=>new(new Uri("https://api.portal.example"));
- public static PublicContentClient CreateContent()=>new(new Uri("https://api.portal.example"));
- public static PublicMediaClient CreateMedia()=>new(new ContentDistribution<Uri>(new Uri("https://static.portal.example"),new Uri("https://s3.twcstorage.ru")));
+ public static ProblemReportClient CreateReports()=>new(Origin("https://api.portal.example"));
+ public static PublicContentClient CreateContent()=>new(Origin("https://api.portal.example"));
+ public static PublicMediaClient CreateMedia()=>new(new ContentDistribution<Uri>(Origin("https://static.portal.example"),Origin("https://s3.twcstorage.ru")));
  public static ReleaseCatalogClient CreateReleaseCatalog(string stateDirectory,AppLog log,string? packagedRuntime=null)=>new(new(new DesktopVerifierConfiguration(
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Verifier","DALRIVEL.Verifier.exe"),
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Trust","desktop-policy.json"),
   Path.Combine(stateDirectory,"release-trust")),log),Path.Combine(stateDirectory,"release-history"),log);
  public static ArtifactTransfer CreateTransfer(string directory,AppLog log)=>new(directory,
-  new ContentDistribution<Uri>(new Uri("https://static.portal.example"),new Uri("https://s3.twcstorage.ru")),log);
+  new ContentDistribution<Uri>(Origin("https://static.portal.example"),Origin("https://s3.twcstorage.ru")),log);
 }

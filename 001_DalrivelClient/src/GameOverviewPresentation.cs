@@ -20,5 +20,14 @@ public static class GameOverviewPresentation {
   /// </summary>
   static string? Optional(System.Text.Json.JsonElement item,string field,int max)=>item.TryGetProperty(field,out _)?Text(item,field,max):null;
   static System.Text.Json.JsonElement[] Items(Dalrivel.Contracts.GameEntryOverview overview,string kind)=>overview.Sections.TryGetValue(kind,out var section)?section.Items:[];
+  /// <summary>
+  /// A null overview (the service has none) passes. Otherwise it must be the requested game's in the
+  /// requested locale with only known section kinds, and every item must map, so one malformed item
+  /// rejects the whole overview.
+  /// </summary>
+  public static void Validate(Dalrivel.Contracts.GameEntryOverview? overview,string id,string locale){
+    if(overview is null)return;
+    Dalrivel.Contracts.ReleaseDocuments.Require(overview.Game.GameId==id&&overview.Game.Locale.RequestedLocale==locale&&overview.Sections.All(s=>Dalrivel.Contracts.GameSectionKinds.Contains(s.Key)&&s.Value.Kind==s.Key),"Invalid game overview");
+    _=Features(overview);_=Changes(overview);_=WhatsNext(overview);_=Gallery(overview);}
   public static PresentationBlock[] Gallery(Dalrivel.Contracts.GameEntryOverview overview)=>DesktopContent.Present(new(1,overview.EntryRevision,overview.Game.Locale,Items(overview,"gallery")));
 }

@@ -1,0 +1,94 @@
+// Stand-in for the DALRIVEL web service, for local runs and tests only: it serves what the clients
+// call from a data folder someone wrote, with no accounts, storage or moderation behind it.
+//
+//   dotnet Dalrivel.Service.dll --data DIR --urls https://127.0.0.1:PORT
+//
+// Data folder: each GET api route answers the JSON file at its path plus ".json"
+// (DIR/api/v1/games/{id}/overview.json); a paged list's page for cursor C is "{name}~C.json"
+// (DIR/api/v1/games~p2.json), its first page "{name}.json". The locale and other query values
+// are not looked at. Any other GET is a static file of DIR. What the clients post is kept under
+// DIR/received/. Add a route with one more line below.
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Dalrivel.Contracts;
+using Microsoft.Extensions.FileProviders;
+
+var builder = WebApplication.CreateBuilder(args);
+var data = Path.GetFullPath(builder.Configuration["data"] ?? throw new ArgumentException("Pass --data DIR"));
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
+var app = builder.Build();
+
+app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(data), ServeUnknownFileTypes = true });
+
+app.MapGet("api/v1/capabilities", (HttpContext http) => Json(http, "api/v1/capabilities"));
+app.MapGet("api/v1/games", (HttpContext http) => Json(http, Page(http, "api/v1/games")));
+app.MapGet("api/v1/games/{id}", (HttpContext http, string id) => Json(http, $"api/v1/games/{id}"));
+app.MapGet("api/v1/games/{id}/asset-packs", (HttpContext http, string id) => Json(http, $"api/v1/games/{id}/asset-packs"));
+app.MapGet("api/v1/games/{id}/overview", (HttpContext http, string id) => Json(http, $"api/v1/games/{id}/overview"));
+app.MapGet("api/v1/games/{id}/sections/{kind}", (HttpContext http, string id, string kind) => Json(http, $"api/v1/games/{id}/sections/{kind}"));
+app.MapGet("api/v1/articles", (HttpContext http) => Json(http, Page(http, "api/v1/articles")));
+app.MapGet("api/v1/articles/{id}", (HttpContext http, string id) => Json(http, $"api/v1/articles/{id}"));
+
+// A report is checked as the service checks it; the same Idempotency-Key gets the same receipt.
+var receipts = new ConcurrentDictionary<string, ProblemReportReceipt>();
+app.MapPost("api/v1/problem-reports", async (HttpContext http) =>
+{
+    if (!Guid.TryParse(http.Request.Headers["Idempotency-Key"], out var key)) return Results.BadRequest();
+    ProblemReportDraft draft;
+    try
+    {
+        draft = await JsonSerializer.DeserializeAsync<ProblemReportDraft>(http.Request.Body, PatchImportManifest.Json)
+            ?? throw new InvalidDataException("Empty report");
+        draft.Validate();
+    }
+    catch (Exception e) when (e is JsonException or InvalidDataException) { return Results.BadRequest(); }
+    var receipt = receipts.GetOrAdd(key.ToString("D"), _ =>
+    {
+        var made = new ProblemReportReceipt("report-" + Guid.NewGuid().ToString("N"));
+        Save($"received/problem-reports/{made.ReportId}.json", JsonSerializer.SerializeToUtf8Bytes(draft, PatchImportManifest.Json));
+        return made;
+    });
+    return Results.Json(receipt, PatchImportManifest.Json, statusCode: StatusCodes.Status201Created);
+});
+
+// Each install key counts once: DIR/received/installs/{id}/ holds one file per key.
+app.MapPost("api/v1/releases/{id}/installs", (HttpContext http, string id) =>
+{
+    if (!Guid.TryParse(http.Request.Headers["Idempotency-Key"], out var key)) return Results.BadRequest();
+    Save($"received/installs/{id}/{key:D}", []);
+    return Results.NoContent();
+});
+
+app.Run();
+
+// The data file for a path, or null when it would leave the data folder.
+string? Under(string relative)
+{
+    var path = Path.GetFullPath(Path.Combine(data, relative));
+    return path.StartsWith(data + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? path : null;
+}
+
+// The first page is "{name}", the page of cursor C is "{name}~C".
+static string Page(HttpContext http, string name) =>
+    http.Request.Query.TryGetValue("cursor", out var cursor) ? name + "~" + cursor : name;
+
+// A JSON file with a strong ETag (its SHA-256), 304 when If-None-Match names it, 404 when missing.
+IResult Json(HttpContext http, string relative)
+{
+    var path = Under(relative + ".json");
+    if (path is null || !File.Exists(path)) return Results.NotFound();
+    var bytes = File.ReadAllBytes(path);
+    var tag = "\"" + Convert.ToHexStringLower(SHA256.HashData(bytes)) + "\"";
+    http.Response.Headers.ETag = tag;
+    return http.Request.Headers.IfNoneMatch == tag
+        ? Results.StatusCode(StatusCodes.Status304NotModified)
+        : Results.Bytes(bytes, "application/json");
+}
+
+void Save(string relative, byte[] bytes)
+{
+    var path = Under(relative) ?? throw new BadHttpRequestException("Invalid path");
+    Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+    File.WriteAllBytes(path, bytes);
+}
