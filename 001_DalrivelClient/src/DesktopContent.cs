@@ -20,7 +20,7 @@ public sealed class DesktopContent(PublicContentClient client,string cacheFolder
  /// overview is cached as a value rather than treated as a failure that falls back to a stale
  /// snapshot.
  /// </summary>
- public Task<CachedContent<GameEntryOverview>> Overview(string id,string locale,CancellationToken ct)=>Fetch("overview-"+locale+"-"+id,async()=>{if(!(await client.Capabilities(ct)).Features.Contains("game-sections-v1"))return null;try{return await client.GameOverview(id,locale,null,ct);}catch(PublicApiException e) when(e.Status==HttpStatusCode.NotFound){return null;}},ct,value=>GameOverviewPresentation.Validate(value,id,locale));
+ public Task<CachedContent<GameEntryOverview>> Overview(string id,string locale,CancellationToken ct)=>Fetch("overview-"+locale+"-"+id,async()=>{if(!(await client.Capabilities(ct)).Features.Contains("game-sections-v1"))return null;try{return await client.GameOverview(id,locale,null,ct);}catch(HttpRequestException e) when(e.StatusCode==HttpStatusCode.NotFound){return null;}},ct,value=>GameOverviewPresentation.Validate(value,id,locale));
  /// <summary>
  /// Without the optional-asset-packs-v1 feature the result is an empty array, not an error.
  /// </summary>
