@@ -119,9 +119,9 @@ public sealed class DesktopCleanup {
       }
       foreach (var directory in Directory.EnumerateDirectories(root)) {
         var name = Path.GetFileName(directory);
-        // The slice from index 13 on must be a 32-digit "N" GUID, giving names such as
+        // The slice from index 16 on must be a 32-digit "N" GUID, giving names such as
         // ".dalrivel-stage-" followed by 32 hex digits.
-        if (name.StartsWith(".dalrivel-stage-", StringComparison.Ordinal) && Guid.TryParseExact(name[13..], "N", out _)) {
+        if (name.StartsWith(".dalrivel-stage-", StringComparison.Ordinal) && Guid.TryParseExact(name[16..], "N", out _)) {
           var metadata = SafePath.Under(directory, "stage.json");
           var catalog = File.Exists(metadata) ? Read<Catalog>(metadata) : File.Exists(SafePath.Under(directory, "package.json")) ? Read<StoredPackage>(SafePath.Under(directory, "package.json")).Catalog : null;
           // A stage with neither metadata file can't name its files, so nothing in it is claimed.
