@@ -61,11 +61,13 @@ public static class SafePath
     }
 
     /// <summary>
-    /// Fails when the tree under root holds a link or a file that is not listed.
+    /// Fails when the tree under root holds a link or a file that is not listed; a missing root
+    /// holds nothing.
     /// </summary>
     public static void InspectOwnedTree(string root, IEnumerable<string> owned)
     {
         NoLinks(root);
+        if (!Directory.Exists(root)) return;
         var expected = owned.Select(relative => Under(root, relative)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in new DirectoryInfo(root).EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
         {
