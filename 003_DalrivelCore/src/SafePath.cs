@@ -13,8 +13,9 @@ public static class SafePath
     public static string Under(string root, string relative)
     {
         var full = Path.GetFullPath(root);
-        if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains('\\') || relative.Contains(':')
-            || relative.Split('/').Any(part => part.Length == 0 || part is "." or ".."))
+        // Windows callers may join with a backslash (PatchReportLogs), so both separators split segments.
+        if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains(':')
+            || relative.Split('/', '\\').Any(part => part.Length == 0 || part is "." or ".."))
             throw new UserFacingException("ErrorUnsafePath", relative);
         var path = Path.GetFullPath(Path.Combine(full, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (!path.StartsWith(Path.TrimEndingDirectorySeparator(full) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
