@@ -111,7 +111,7 @@ public static class DesktopEndpoints
  public static ProblemReportClient CreateReports()=>new(new Uri("https://api.portal.example"));
  public static PublicContentClient CreateContent()=>new(new Uri("https://api.portal.example"));
  public static PublicMediaClient CreateMedia()=>new(new ContentDistribution<Uri>(new Uri("https://static.portal.example"),new Uri("https://s3.twcstorage.ru")));
- public static ReleaseCatalogClient CreateReleaseCatalog(string stateDirectory,AppLog log,string? packagedRuntime=null)=>new(new(new DesktopVerifierConfiguration(
+ public static ReleaseCatalogClient CreateReleaseCatalog(string stateDirectory,AppLog log,string? packagedRuntime=null)=>new(new DesktopVerifier(new DesktopVerifierConfiguration(
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Verifier","DALRIVEL.Verifier.exe"),
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Trust","desktop-policy.json"),
   Path.Combine(stateDirectory,"release-trust")),log),Path.Combine(stateDirectory,"release-history"),log);

@@ -23,35 +23,26 @@ public sealed class HistoricalPatchRecognition
     return await client.HistoricalPatch(gameId,patchId,reference,ct);
   }
   public async System.Threading.Tasks.Task<Dalrivel.Contracts.ReleaseDescriptor[]> Load(string gameId,string patchId,System.Threading.CancellationToken ct=default){
-    var (_,artifact,patch)=await client.Discover(gameId,[new("patch","patch",patchId)],ct);
-    await history.SetRecognitionIdentity(gameId,artifact.GameRevision,ct);
-    // The key includes the game revision, so a new game revision misses earlier session entries
-    // for the same patch.
-    var key=artifact.GameRevision+':'+patchId;
+    // The key includes the game, so the same patch id asked for another game misses earlier
+    // session entries; a new catalog generation clears them through Invalidate.
+    var key=gameId+':'+patchId;
     if(session.TryGetValue(key,out var remembered)&&remembered.ExpiresAt>System.DateTimeOffset.UtcNow)return remembered.Value;
     // A cache file that is missing, oversized or fails validation reads as empty rather than
     // failing the load.
     var recognized=new System.Collections.Generic.List<Dalrivel.Contracts.ReleaseDescriptor>(Read(System.IO.Path.Combine(directory,patchId+".json"),gameId,patchId));
     try{
-      var row=await history.PatchRecognition(patchId,ct);
-      // A stored recognition row for another game revision aborts paging; the outer catch then
-      // keeps only the file cache results.
-      if(row is not null&&row.GameRevision!=artifact.GameRevision)throw new System.IO.InvalidDataException("Adoption reference game revision differs");
-      System.Collections.Generic.HashSet<string> seen=new(System.StringComparer.Ordinal);
+      System.Collections.Generic.HashSet<string> seen=new(recognized.Select(r=>r.ReleaseId),System.StringComparer.Ordinal);
       System.Collections.Generic.HashSet<string> pages=new(System.StringComparer.Ordinal);
-      long? created=null;string? cursor=null;
-      for(var page=1;row is not null;page++){
+      string? cursor=null;
+      for(var page=1;;page++){
         ct.ThrowIfCancellationRequested();
         // Stops runaway paging: at most 500 pages and 100 distinct cursors.
         if(page>500||pages.Count>=100)throw new System.IO.InvalidDataException("Reference pool page limit");
-        Dalrivel.Contracts.ReleasePage references=await client.ManualPatches(gameId,cursor,created,null,ct);
-        // The first page's Generated value is passed on later requests so all pages come from the
-        // same listing.
-        created=Dalrivel.Contracts.ReleaseDocuments.Int(references.Generated,"References.Generated");
+        Dalrivel.Contracts.ReleasePage references=await history.PatchHistory(patchId,"en",cursor,ct);
         if(references.Items.Length==0)break;
         foreach(var summary in references.Items.Where(v=>v.ProductId==patchId)){
-          // Duplicates and anything past 100 entries are skipped, but paging continues until the
-          // cursor runs out.
+          // Duplicates (cached releases included) and anything past 100 entries are skipped, but
+          // paging continues until the cursor runs out.
           if(recognized.Count>=100||!seen.Add(summary.ReleaseId))continue;
           // One release that fails authentication is logged and skipped so the rest of the page
           // still counts.
@@ -69,12 +60,14 @@ public sealed class HistoricalPatchRecognition
       log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_unavailable reason={error.GetType().Name} recovery=signed-cache-or-current-patch");
     }
     try{
-      var immutable=Dalrivel.Contracts.ReleaseDocuments.Canonical(recognized.ToArray());
+      var immutable=System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(recognized.ToArray(),Dalrivel.Contracts.PatchImportManifest.Json);
       // Writes the cache only when it fits the same 5242880-byte limit that Read enforces.
       if(immutable.Length<=5242880)
       {
         Directory.CreateDirectory(directory);
-        Dalrivel.Contracts.ReleaseDocuments.ReplaceFile(System.IO.Path.Combine(directory,patchId+".json"),immutable);
+        // Staged and moved over the old file, so Read never sees a half-written cache.
+        File.WriteAllBytes(System.IO.Path.Combine(directory,patchId+".json.tmp"),immutable);
+        File.Move(System.IO.Path.Combine(directory,patchId+".json.tmp"),System.IO.Path.Combine(directory,patchId+".json"),true);
       }
     }
     catch(Exception error)when(error is System.IO.IOException or System.UnauthorizedAccessException)
