@@ -17,6 +17,6 @@ public sealed class AppDelivery(ReleaseCatalogClient catalog, ArtifactTransfer t
         var grant = await ReleaseAvailability.RequireAvailable(availability, selected.Descriptor, "update", cancellation);
         var artifact = await transfer.Download(selected.Descriptor.Artifacts.Single(a => a.Role == "update").Target, cancellation, progress, grant);
         using var archive = await VerifiedRuntimeArchive.Open(artifact.Path, selected, cancellation);
-        return await Task.Run(() => slots.Install(archive, cancellation), cancellation);
+        return await slots.Prepare(archive, cancellation);
     }
 }
