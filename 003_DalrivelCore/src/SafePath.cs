@@ -13,8 +13,9 @@ public static class SafePath
     public static string Under(string root, string relative)
     {
         var full = Path.GetFullPath(root);
-        if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains('\\') || relative.Contains(':')
-            || relative.Split('/').Any(part => part.Length == 0 || part is "." or ".."))
+        // Windows callers may join with a backslash (PatchReportLogs), so both separators split segments.
+        if (string.IsNullOrEmpty(relative) || Path.IsPathRooted(relative) || relative.Contains(':')
+            || relative.Split('/', '\\').Any(part => part.Length == 0 || part is "." or ".."))
             throw new UserFacingException("ErrorUnsafePath", relative);
         var path = Path.GetFullPath(Path.Combine(full, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (!path.StartsWith(Path.TrimEndingDirectorySeparator(full) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
@@ -61,11 +62,13 @@ public static class SafePath
     }
 
     /// <summary>
-    /// Fails when the tree under root holds a link or a file that is not listed.
+    /// Fails when the tree under root holds a link or a file that is not listed; a missing root
+    /// holds nothing.
     /// </summary>
     public static void InspectOwnedTree(string root, IEnumerable<string> owned)
     {
         NoLinks(root);
+        if (!Directory.Exists(root)) return;
         var expected = owned.Select(relative => Under(root, relative)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var entry in new DirectoryInfo(root).EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
         {
