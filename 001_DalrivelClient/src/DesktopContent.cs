@@ -116,7 +116,7 @@ public static class DesktopEndpoints
  public static ProblemReportClient CreateReports()=>new(Origin("https://api.portal.example"));
  public static PublicContentClient CreateContent()=>new(Origin("https://api.portal.example"));
  public static PublicMediaClient CreateMedia()=>new(new ContentDistribution<Uri>(Origin("https://static.portal.example"),Origin("https://s3.twcstorage.ru")));
- public static ReleaseCatalogClient CreateReleaseCatalog(string stateDirectory,AppLog log,string? packagedRuntime=null)=>new(new(new DesktopVerifierConfiguration(
+ public static ReleaseCatalogClient CreateReleaseCatalog(string stateDirectory,AppLog log,string? packagedRuntime=null)=>new(new DesktopVerifier(new DesktopVerifierConfiguration(
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Verifier","DALRIVEL.Verifier.exe"),
   Path.Combine(packagedRuntime??AppContext.BaseDirectory,"Trust","desktop-policy.json"),
   Path.Combine(stateDirectory,"release-trust")),log),Path.Combine(stateDirectory,"release-history"),log);
