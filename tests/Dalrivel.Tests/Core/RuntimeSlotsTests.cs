@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Dalrivel.Contracts;
+using Dalrivel.Client;
 using Dalrivel.Core;
 
 namespace Dalrivel.Tests;
@@ -32,18 +33,8 @@ public static class RuntimeReleases
     public static async Task<PreparedRuntime> Install(RuntimeSlots slots, string id, long sequence, string? launcher = null)
     {
         var (descriptor, archive) = Build(Temp(), id, sequence, launcher);
-        using var package = Open(archive, descriptor);
+        using var package = await VerifiedRuntimeArchive.Open(archive, new SelectedAppRelease(descriptor));
         return await slots.Prepare(package);
-    }
-
-    // TEMPORARY until Dalrivel.Client builds: becomes
-    // `await VerifiedRuntimeArchive.Open(archive, new SelectedAppRelease(descriptor))`, the program's own package.
-    public static ZipPackage Open(string archive, ReleaseDescriptor descriptor) => new(ZipFile.OpenRead(archive), descriptor);
-    public sealed class ZipPackage(ZipArchive zip, ReleaseDescriptor release) : IRuntimePackage, IDisposable
-    {
-        public ReleaseDescriptor Release => release;
-        public Stream Open(string path) => zip.GetEntry(path)!.Open();
-        public void Dispose() => zip.Dispose();
     }
 }
 
