@@ -23,7 +23,7 @@ public static class RuntimeReleases
         using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
             foreach (var (path, bytes) in files) { using var entry = zip.CreateEntry(path).Open(); entry.Write(bytes); }
         TargetReference Target(string path, byte[] bytes) => new(path, new Uri("https://127.0.0.1/" + path), bytes.Length, Hash(bytes));
-        return (new ReleaseDescriptor(1, id, "dalrivel", "app", "1.0." + sequence, 1, sequence, "stable", new("windows", "x64"), 1, [],
+        return (new ReleaseDescriptor(1, id, "dalrivel-app", "app", "1.0." + sequence, 1, sequence, "stable", new("windows", "x64"), 1, [],
             [new("installer", Target("setup.exe", [1])), new("update", Target(id + ".zip", File.ReadAllBytes(archive)))],
             [.. files.Select(f => new ManifestFile(f.Key, f.Value.Length, Hash(f.Value), "immutable"))], MinimumLauncherProtocol: 1), archive);
     }
