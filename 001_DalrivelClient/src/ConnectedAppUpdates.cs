@@ -31,7 +31,9 @@ public sealed class ConnectedAppUpdates(ReleaseCatalogClient catalog, IReleaseAv
 
     public async Task<PreparedRuntime> Prepare(string releaseId, IProgress<TransferProgress>? progress = null, CancellationToken cancellation = default)
     {
-        using var transfer = DesktopEndpoints.CreateTransfer(downloads(), log);
+        // App update archives are cached in the download folder's .app-updates, where download
+        // storage and cleanup recognize them.
+        using var transfer = DesktopEndpoints.CreateTransfer(Path.Combine(downloads(), ".app-updates"), log);
         return await new AppDelivery(catalog, transfer, availability).Prepare(slots, releaseId, progress, cancellation);
     }
 }

@@ -114,7 +114,12 @@ IEnumerable<(ReleaseDescriptor Release, TargetReference Reference, DateTimeOffse
 IResult Answer(HttpContext http, string relative, Func<object?> compute)
 {
     if (Under(relative + ".json") is { } file && File.Exists(file)) return Json(http, relative);
-    return compute() is { } value ? Results.Json(value, PatchImportManifest.Json) : Results.NotFound();
+    if (compute() is not { } value) return Results.NotFound();
+    // A computed answer has a strong ETag as a file has: the client reads no revision without one.
+    var bytes = JsonSerializer.SerializeToUtf8Bytes(value, PatchImportManifest.Json);
+    var tag = "\"" + Convert.ToHexStringLower(SHA256.HashData(bytes)) + "\"";
+    http.Response.Headers.ETag = tag;
+    return http.Request.Headers.IfNoneMatch == tag ? Results.StatusCode(StatusCodes.Status304NotModified) : Results.Bytes(bytes, "application/json");
 }
 
 // The data file for a path, or null when it would leave the data folder.
