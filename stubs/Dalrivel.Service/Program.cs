@@ -114,7 +114,7 @@ IEnumerable<(ReleaseDescriptor Release, TargetReference Reference, DateTimeOffse
 IResult Answer(HttpContext http, string relative, Func<object?> compute)
 {
     if (Under(relative + ".json") is { } file && File.Exists(file)) return Json(http, relative);
-    return compute() is { } value ? Results.Json(value, PatchImportManifest.Json) : Results.NotFound();
+    return compute() is { } value ? Tagged(http, JsonSerializer.SerializeToUtf8Bytes(value, PatchImportManifest.Json)) : Results.NotFound();
 }
 
 // The data file for a path, or null when it would leave the data folder.
@@ -133,7 +133,12 @@ IResult Json(HttpContext http, string relative)
 {
     var path = Under(relative + ".json");
     if (path is null || !File.Exists(path)) return Results.NotFound();
-    var bytes = File.ReadAllBytes(path);
+    return Tagged(http, File.ReadAllBytes(path));
+}
+
+// JSON bytes with their strong ETag, as the clients require of every answer they read.
+IResult Tagged(HttpContext http, byte[] bytes)
+{
     var tag = "\"" + Convert.ToHexStringLower(SHA256.HashData(bytes)) + "\"";
     http.Response.Headers.ETag = tag;
     return http.Request.Headers.IfNoneMatch == tag
