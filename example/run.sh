@@ -14,7 +14,8 @@ cp -r "$root/stubs/data/service/." "$data"
 port="$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')"
 dotnet "$root/stubs/Dalrivel.Service/bin/Debug/net10.0/Dalrivel.Service.dll" --data "$data" --urls "https://127.0.0.1:$port" &
 service=$!
-trap 'kill $service 2>/dev/null; wait $service 2>/dev/null; rm -rf "$data"' EXIT
+# Keeps the example's exit status; set -e would otherwise end the trap at the killed service's status.
+trap 'status=$?; kill $service 2>/dev/null; wait $service 2>/dev/null || true; rm -rf "$data"; exit $status' EXIT
 # Ready once the port accepts connections.
 for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 
