@@ -114,7 +114,7 @@ IEnumerable<(ReleaseDescriptor Release, TargetReference Reference, DateTimeOffse
 IResult Answer(HttpContext http, string relative, Func<object?> compute)
 {
     if (Under(relative + ".json") is { } file && File.Exists(file)) return Json(http, relative);
-    return compute() is { } value ? Results.Json(value, PatchImportManifest.Json) : Results.NotFound();
+    return compute() is { } value ? Tagged(http, JsonSerializer.SerializeToUtf8Bytes(value, PatchImportManifest.Json)) : Results.NotFound();
 }
 
 // The data file for a path, or null when it would leave the data folder.
@@ -128,12 +128,16 @@ string? Under(string relative)
 static string Page(HttpContext http, string name) =>
     http.Request.Query.TryGetValue("cursor", out var cursor) ? name + "~" + cursor : name;
 
-// A JSON file with a strong ETag (its SHA-256), 304 when If-None-Match names it, 404 when missing.
+// A data file's JSON, tagged as below; 404 when missing.
 IResult Json(HttpContext http, string relative)
 {
     var path = Under(relative + ".json");
-    if (path is null || !File.Exists(path)) return Results.NotFound();
-    var bytes = File.ReadAllBytes(path);
+    return path is null || !File.Exists(path) ? Results.NotFound() : Tagged(http, File.ReadAllBytes(path));
+}
+
+// JSON bytes with a strong ETag (their SHA-256), which the clients require; 304 when If-None-Match names it.
+IResult Tagged(HttpContext http, byte[] bytes)
+{
     var tag = "\"" + Convert.ToHexStringLower(SHA256.HashData(bytes)) + "\"";
     http.Response.Headers.ETag = tag;
     return http.Request.Headers.IfNoneMatch == tag
