@@ -47,7 +47,8 @@ public sealed class HistoricalPatchRecognition
           // One release that fails authentication is logged and skipped so the rest of the page
           // still counts.
           try{recognized.Add(await Authenticate(gameId,patchId,summary.ReleaseId,ct));}
-          catch(Exception error)when(error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException){
+          // A cancelled load ends as cancelled; a request that timed out on its own is skipped.
+          catch(Exception error)when(!ct.IsCancellationRequested&&error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException){
             log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_release_skipped reason={error.GetType().Name} recovery=signed-cache-or-newer-page");
           }
         }
@@ -56,7 +57,7 @@ public sealed class HistoricalPatchRecognition
         if(!pages.Add(references.NextCursor))throw new System.IO.InvalidDataException("Reference pool cursor repeated");
         cursor=references.NextCursor;
       }
-    }catch(Exception error)when(error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException or System.TimeoutException or System.UnauthorizedAccessException){
+    }catch(Exception error)when(!ct.IsCancellationRequested&&error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException or System.TimeoutException or System.UnauthorizedAccessException){
       log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_unavailable reason={error.GetType().Name} recovery=signed-cache-or-current-patch");
     }
     try{

@@ -152,9 +152,8 @@ public sealed class PublicContentClient : IDisposable, IReleaseAvailability, IRe
                 return Decode<T>(prior.Body ?? throw new InvalidOperationException("HTTP 304 without a prior revision"));
             response.EnsureSuccessStatusCode();
             var fingerprint = response.Headers.ETag?.Tag ?? throw new InvalidDataException("Missing revision fingerprint");
-            // Wildcard tags and any tag containing 'W' are rejected, so weak tags never enter the
-            // cache.
-            if (fingerprint.Contains('*') || fingerprint.Contains('W')) throw new InvalidDataException("Unsafe revision fingerprint");
+            // Wildcard and weak tags are rejected, so weak tags never enter the cache.
+            if (fingerprint.Contains('*') || response.Headers.ETag.IsWeak) throw new InvalidDataException("Unsafe revision fingerprint");
             // 33,554,432 bytes is 32 MiB; it is checked against the declared length first and
             // again while streaming, since the length may be absent.
             if (fingerprint.Length > 256 || response.Content.Headers.ContentLength is > 33_554_432)

@@ -16,7 +16,7 @@ public static class ReleaseAvailability
         ReleaseDocuments.Require(r.Transfer is null || role == "patch", "Unexpected private transfer for this artifact role");
         // Once the release requires this capability, a patch without a private transfer is
         // rejected.
-        ReleaseDocuments.Require(!descriptor.RequiredCapabilities.Contains("private-patch-transfers-v1") || r.Transfer is not null,
+        ReleaseDocuments.Require(!descriptor.RequiredCapabilities.Contains("private-patch-transfers-v1") || role != "patch" || r.Transfer is not null,
             "Private patch transfer unavailable; refresh the download");
         // Expiry is checked against the current UTC time after the release checks.
         r.Transfer?.Validate(DateTimeOffset.UtcNow);

@@ -56,6 +56,9 @@ public sealed class AppUpdateTests : IDisposable
     [Fact]
     public async Task PreparesTheOfferIntoAVerifiedSlotForTheHandoff()
     {
+        // Private transfers are for patches: a release that requires them still updates the app without one.
+        repository.Offer(repository.App(2) with { RequiredCapabilities = ["private-patch-transfers-v1"] }, "app/app-2/descriptor.json");
+        repository.Publish(2);
         var updates = Updates();
         var offer = (await updates.Check())!;
         var prepared = await updates.Prepare(offer.ReleaseId);

@@ -158,6 +158,26 @@ public sealed class ContentTests(ServiceFixture service) : IDisposable
         Assert.Equal("Widescreen", GameOverviewPresentation.Features(kept.Value).Single().Title);
     }
 
+    /// <summary>Answers every request with the capabilities document under the given entity tag.</summary>
+    private sealed class Tagged(string tag) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+            {
+                Headers = { ETag = System.Net.Http.Headers.EntityTagHeaderValue.Parse(tag) },
+                Content = System.Net.Http.Json.JsonContent.Create(new Capabilities(1, ["game-sections-v1"], ["en"], new()))
+            });
+    }
+
+    [Fact]
+    public async Task ReadsAnyStrongRevisionTagAndRefusesAWeakOne()
+    {
+        using var strong = new PublicContentClient(new("https://api.test/"), new Tagged("\"Wk9\""));
+        Assert.Equal(["en"], (await strong.Capabilities()).Locales);
+        using var weak = new PublicContentClient(new("https://api.test/"), new Tagged("W/\"k9\""));
+        Assert.Equal("Unsafe revision fingerprint", (await Assert.ThrowsAsync<InvalidDataException>(() => weak.Capabilities())).Message);
+    }
+
     [Fact]
     public async Task FetchesACatalogImage()
     {

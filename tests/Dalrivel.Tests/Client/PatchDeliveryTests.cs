@@ -164,6 +164,20 @@ public sealed class PatchDeliveryTests : IDisposable
     }
 
     [Fact]
+    public async Task RemembersEachEarlierReleaseOnceAndStopsWhenCancelled()
+    {
+        Next();
+        var history = Path.Combine(folder.Root, "history");
+        HistoricalPatchRecognition Recognition() => new(catalog, content, history, folder.Log);
+        // A cancelled load ends as cancelled and caches nothing.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Recognition().Load("game1", "p1", new CancellationToken(true)));
+        Assert.False(File.Exists(Path.Combine(history, "p1.json")));
+        // A later session reads the cache and pages the same releases without listing them twice.
+        Assert.Equal(["r2", "r1"], (await Recognition().Load("game1", "p1")).Select(r => r.ReleaseId));
+        Assert.Equal(["r2", "r1"], (await Recognition().Load("game1", "p1")).Select(r => r.ReleaseId));
+    }
+
+    [Fact]
     public async Task TidiesDownloadsAfterAnInstallAndRemovesOne()
     {
         var game = (await Scan()).Single();
