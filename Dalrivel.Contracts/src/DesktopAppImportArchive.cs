@@ -18,9 +18,7 @@ public static class DesktopAppImportArchive
             // record exactly which outputs this call created and must remove on failure.
             updateCreated = true; var installer = await container.Extract("setup.exe", installerPath, cancellation);
             installerCreated = true;
-            // Extract returns the length first and the hash second, so the tuple items are swapped
-            // into the record's hash-then-length order.
-            return new DesktopAppImportInspection(envelope, container.Sha256, container.Length, update.Item2, update.Item1, installer.Item2, installer.Item1);
+            return new DesktopAppImportInspection(envelope, container.Sha256, container.Length, update.Sha256, update.Length, installer.Sha256, installer.Length);
         }
         catch { if (updateCreated) File.Delete(updatePath); if (installerCreated) File.Delete(installerPath); throw; }
     }

@@ -88,7 +88,7 @@ public sealed class DesktopImportContainer : IDisposable
             archive = new(stream, ZipArchiveMode.Read, true);
             int count = archive.Entries.Count;
             ReleaseDocuments.Require(count >= 3 && count <= 10002, "Import inventory exceeds limit");
-            long expandedTotal = 0, payloadLength = 0;
+            long expandedTotal = 0, nonPayloadLength = 0;
             HashSet<string> names = new(StringComparer.OrdinalIgnoreCase);
             foreach (ZipArchiveEntry entry in archive.Entries)
             {
@@ -111,10 +111,9 @@ public sealed class DesktopImportContainer : IDisposable
                     "Unexpected import entry");
                 ReleaseDocuments.Require(entry.Length <= (payload ? 1073741824 : 5242880), "Import member exceeds limit");
                 expandedTotal += entry.Length;
-                // Despite its name, this sums non-payload entries only, capping envelope and
-                // metadata files at 64 MiB together.
-                if (!payload) payloadLength += entry.Length;
-                ReleaseDocuments.Require(expandedTotal <= 1073741824 && payloadLength <= 67108864, "Expanded import exceeds limit");
+                // Envelope and metadata files are capped at 64 MiB together.
+                if (!payload) nonPayloadLength += entry.Length;
+                ReleaseDocuments.Require(expandedTotal <= 1073741824 && nonPayloadLength <= 67108864, "Expanded import exceeds limit");
             }
             ReleaseDocuments.Require(!requireAllPayloads || payloads.All(p => archive.GetEntry(p) is not null), "Missing import payload");
             // With requireAllPayloads false, exactly one candidate must be present; for example a

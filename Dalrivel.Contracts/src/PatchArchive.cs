@@ -50,16 +50,16 @@ public static class PatchArchive
         // Every directory entry must be a prefix of at least one manifest file, so empty
         // directories are rejected.
         if(byName.Count!=manifest.Files.Length||directories.Any(d=>!manifest.Files.Any(f=>f.Path.StartsWith(d+"/",StringComparison.Ordinal))))throw new InvalidDataException("Archive inventory differs from manifest");
-        foreach(var file2 in manifest.Files){
+        foreach(var manifestFile in manifest.Files){
             ct.ThrowIfCancellationRequested();
-            if(!byName.TryGetValue(file2.Path,out var entry)||entry.Length!=file2.Length)throw new InvalidDataException("Missing payload or length mismatch: "+file2.Path);
+            if(!byName.TryGetValue(manifestFile.Path,out var entry)||entry.Length!=manifestFile.Length)throw new InvalidDataException("Missing payload or length mismatch: "+manifestFile.Path);
             await using var input=entry.Open();using var hash=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             long read=0;byte[] buffer=new byte[65536];int n;
             // Reading stops as soon as more bytes arrive than declared, so a lying entry cannot
             // inflate past its length.
-            while((n=await input.ReadAsync(buffer,ct))>0){read+=n;if(read>file2.Length)throw new InvalidDataException("Payload exceeds declared length");hash.AppendData(buffer,0,n);}
+            while((n=await input.ReadAsync(buffer,ct))>0){read+=n;if(read>manifestFile.Length)throw new InvalidDataException("Payload exceeds declared length");hash.AppendData(buffer,0,n);}
             // Hex case is ignored, so an uppercase or lowercase manifest digest both match.
-            if(read!=file2.Length||!Convert.ToHexString(hash.GetHashAndReset()).Equals(file2.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Payload hash mismatch: "+file2.Path);
+            if(read!=manifestFile.Length||!Convert.ToHexString(hash.GetHashAndReset()).Equals(manifestFile.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Payload hash mismatch: "+manifestFile.Path);
         }
         return new PatchArchiveInspection(manifest,archiveSha,file.Length);
     }

@@ -101,10 +101,10 @@ namespace Dalrivel.Contracts
                 && game.PatchIds is { Length: <= 20 }, "Invalid game inventory");
             Require(game.PatchIds.All(Id) && game.PatchIds.Distinct(StringComparer.Ordinal).Count() == game.PatchIds.Length,
                 "Duplicate patch identity");
-            var aliases = game.AssetPackIds ?? [];
-            Require(aliases.Length <= 20 && aliases.All(Id)
-                && aliases.Distinct(StringComparer.OrdinalIgnoreCase).Count() == aliases.Length
-                && !aliases.Intersect(game.PatchIds, StringComparer.Ordinal).Any(),
+            var assetPackIds = game.AssetPackIds ?? [];
+            Require(assetPackIds.Length <= 20 && assetPackIds.All(Id)
+                && assetPackIds.Distinct(StringComparer.OrdinalIgnoreCase).Count() == assetPackIds.Length
+                && !assetPackIds.Intersect(game.PatchIds, StringComparer.Ordinal).Any(),
                 "Invalid or overlapping asset pack identities");
             var legacy = game.LegacyGameIds ?? [];
             Require(legacy.Length <= 20 && legacy.All(Id) && !legacy.Contains(game.GameId)
@@ -219,7 +219,7 @@ namespace Dalrivel.Contracts
                 Require(file is not null, "Null release file");
                 PatchImportManifest.ValidatePath(file.Path);
                 Require(paths.Add(file.Path) && Hash(file.Sha256)
-                    && (long)file.Length is >= 0 and <= 2147483648
+                    && file.Length is >= 0 and <= 2147483648
                     && file.Kind is "immutable" or "configuration-template", "Invalid release inventory");
                 total += file.Length;
                 // The running total is checked after each file, so the payload is rejected as soon
