@@ -18,14 +18,12 @@ public static class CatalogDiscovery
         // that candidate's.
         return snapshot.Games.SelectMany(game => game.Candidates.Select(candidate =>
         {
-            string gameId = game.GameId, title = ModSettingsSchema.Localize(game.Title, locale), source = "";
+            string title = ModSettingsSchema.Localize(game.Title, locale), packageVersion = "";
             var editions = game.Builds
                 .Where(build => build.Executable == candidate.Executable).Select(build => new Edition(ModSettingsSchema.Localize(build.Edition, locale), build.ProductName ?? "", build.FileVersion ?? "",
                     build.Fingerprints.ToDictionary(f => f.Path, f => f.Sha256, StringComparer.OrdinalIgnoreCase), build.BuildId)).ToList();
-            var allowed = new List<PackageFile>();
-            string executable = candidate.Executable; string[] companions = candidate.CompanionProcesses;
-            string[] legacy = game.LegacyGameIds;
-            return new Catalog(gameId, title, source, editions, allowed, executable, null, companions, null, null, null, null, legacy, null, null, false, null, null);
+            var files = new List<PackageFile>();
+            return new Catalog(game.GameId, title, packageVersion, editions, files, candidate.Executable, null, candidate.CompanionProcesses, null, null, null, null, game.LegacyGameIds, null, null, false, null, null);
         })).ToArray();
     }
 }

@@ -32,15 +32,15 @@ public sealed class HistoricalPatchRecognition
     var recognized=new System.Collections.Generic.List<Dalrivel.Contracts.ReleaseDescriptor>(Read(System.IO.Path.Combine(directory,patchId+".json"),gameId,patchId));
     try{
       System.Collections.Generic.HashSet<string> seen=new(recognized.Select(r=>r.ReleaseId),System.StringComparer.Ordinal);
-      System.Collections.Generic.HashSet<string> pages=new(System.StringComparer.Ordinal);
+      System.Collections.Generic.HashSet<string> cursors=new(System.StringComparer.Ordinal);
       string? cursor=null;
       for(var page=1;;page++){
         ct.ThrowIfCancellationRequested();
         // Stops runaway paging: at most 500 pages and 100 distinct cursors.
-        if(page>500||pages.Count>=100)throw new System.IO.InvalidDataException("Reference pool page limit");
-        Dalrivel.Contracts.ReleasePage references=await history.PatchHistory(patchId,"en",cursor,ct);
-        if(references.Items.Length==0)break;
-        foreach(var summary in references.Items.Where(v=>v.ProductId==patchId)){
+        if(page>500||cursors.Count>=100)throw new System.IO.InvalidDataException("Reference pool page limit");
+        Dalrivel.Contracts.ReleasePage historyPage=await history.PatchHistory(patchId,"en",cursor,ct);
+        if(historyPage.Items.Length==0)break;
+        foreach(var summary in historyPage.Items.Where(v=>v.ProductId==patchId)){
           // Duplicates (cached releases included) and anything past 100 entries are skipped, but
           // paging continues until the cursor runs out.
           if(recognized.Count>=100||!seen.Add(summary.ReleaseId))continue;
@@ -52,22 +52,22 @@ public sealed class HistoricalPatchRecognition
             log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_release_skipped reason={error.GetType().Name} recovery=signed-cache-or-newer-page");
           }
         }
-        if(references.NextCursor is null)break;
+        if(historyPage.NextCursor is null)break;
         // A repeated cursor would loop forever, so it is treated as bad data.
-        if(!pages.Add(references.NextCursor))throw new System.IO.InvalidDataException("Reference pool cursor repeated");
-        cursor=references.NextCursor;
+        if(!cursors.Add(historyPage.NextCursor))throw new System.IO.InvalidDataException("Reference pool cursor repeated");
+        cursor=historyPage.NextCursor;
       }
     }catch(Exception error)when(!ct.IsCancellationRequested&&error is System.IO.IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or System.OperationCanceledException or System.TimeoutException or System.UnauthorizedAccessException){
       log.Write(Dalrivel.Core.LogLevel.Info,$"patch.history_unavailable reason={error.GetType().Name} recovery=signed-cache-or-current-patch");
     }
     try{
-      var immutable=System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(recognized.ToArray(),Dalrivel.Contracts.PatchImportManifest.Json);
+      var cacheBytes=System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(recognized.ToArray(),Dalrivel.Contracts.PatchImportManifest.Json);
       // Writes the cache only when it fits the same 5242880-byte limit that Read enforces.
-      if(immutable.Length<=5242880)
+      if(cacheBytes.Length<=5242880)
       {
         Directory.CreateDirectory(directory);
         // Staged and moved over the old file, so Read never sees a half-written cache.
-        File.WriteAllBytes(System.IO.Path.Combine(directory,patchId+".json.tmp"),immutable);
+        File.WriteAllBytes(System.IO.Path.Combine(directory,patchId+".json.tmp"),cacheBytes);
         File.Move(System.IO.Path.Combine(directory,patchId+".json.tmp"),System.IO.Path.Combine(directory,patchId+".json"),true);
       }
     }

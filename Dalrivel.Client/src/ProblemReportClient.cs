@@ -35,9 +35,8 @@ public sealed class ProblemReportClient : IDisposable
         // submissions.
         if (operation == Guid.Empty) throw new ArgumentException("A retry identity is required");
         var bytes = JsonSerializer.SerializeToUtf8Bytes(draft, PatchImportManifest.Json);
-        // The 2 MiB cap (2,097,152 bytes) is checked on the serialized UTF-8 body, not on the
-        // draft's fields.
-        if (bytes.Length > 2_097_152) throw new InvalidDataException("Report body exceeds 2 MiB");
+        // The 2 MiB cap is checked on the serialized UTF-8 body, not on the draft's fields.
+        if (bytes.Length > ProblemReportDraft.MaxBodyBytes) throw new InvalidDataException("Report body exceeds 2 MiB");
         using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,
             "api/v1/problem-reports") { Content = new ByteArrayContent(bytes) };
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");

@@ -168,13 +168,13 @@ public sealed class ReleaseCatalogClient(IReleaseDocumentSource source, string s
         var seen = new SeenCatalog(catalog.Generation, digest, offers, releases);
         // The history is written to a staging file, flushed to disk, then moved over the old one,
         // so a crash leaves either the old or the new history, never a partial one.
-        var updated = SafePath.Under(folder, history + ".json.tmp");
-        using (var output = new FileStream(updated, FileMode.Create, FileAccess.Write, FileShare.None))
+        var staging = SafePath.Under(folder, history + ".json.tmp");
+        using (var output = new FileStream(staging, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             JsonSerializer.Serialize(output, seen, PatchImportManifest.Json);
             output.Flush(true);
         }
-        File.Move(updated, file, true);
+        File.Move(staging, file, true);
     }
     public async Task<SelectedPatchRelease> SelectPatch(string gameId, string patchId, string? requestedReleaseId = null,
         CancellationToken cancellation = default)
