@@ -57,7 +57,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         ConflictProfile.Validate(catalog.ConflictProfiles, catalog.Editions.Select(e => e.BuildId).OfType<string>(), catalog.Files.Select(f => f.Path), catalog.Editions.SelectMany(e => e.Hashes.Keys), catalog.Conflicts ?? []);
         var install = GameScanner.Inspect(folder, catalog);
         if (!install.Supported) throw new UserFacingException("ErrorUnsupported");
-        var actions = new List<ConflictProfile>(); var expected = new SortedDictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
+        var profiles = new List<ConflictProfile>(); var expected = new SortedDictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
         foreach (var previous in old?.InstalledCatalog?.ConflictProfiles ?? [])
         {
             // If an earlier release relocated or disabled files under a rule that this catalog no
@@ -93,7 +93,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
                     if (!expected.TryAdd(action.Destination, destinationHash)) throw new UserFacingException("ConflictAmbiguous");
                 }
             }
-            actions.Add(profile);
+            profiles.Add(profile);
         }
         // Original-file replacements are recorded with their current hash, or null if absent, so
         // any change after review alters the fingerprint. The method throws if a replacement path
@@ -145,12 +145,12 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
                 }
             }
         }
-        if (actions.Count == 0 && (catalog.OriginalFileReplacements ?? []).Length == 0 && observed.Count == 0 && candidate is null && patches.Length == 0) return null;
+        if (profiles.Count == 0 && (catalog.OriginalFileReplacements ?? []).Length == 0 && observed.Count == 0 && candidate is null && patches.Length == 0) return null;
         // The folder path is upper-cased for this hash, so case differences in the path still give
         // the same fingerprint. PatchImportManifest.Json is used here so the serialized form
         // matches the one EqualRule relies on.
-        string fingerprint = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { game = Path.GetFullPath(folder).ToUpperInvariant(), mod = catalog.Id, releaseId = catalog.ReleaseId, releaseSequence = catalog.ReleaseSequence, buildId = install.BuildId, profiles = actions, replacements = catalog.OriginalFileReplacements ?? [], observed, candidate, patches, expected }, PatchImportManifest.Json)));
-        return new(Path.GetFullPath(folder), catalog.ReleaseId ?? catalog.PackageVersion, install.BuildId, actions.ToArray(), fingerprint, catalog.OriginalFileReplacements ?? [], observed.ToArray(), candidate, patches);
+        string fingerprint = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new { game = Path.GetFullPath(folder).ToUpperInvariant(), mod = catalog.Id, releaseId = catalog.ReleaseId, releaseSequence = catalog.ReleaseSequence, buildId = install.BuildId, profiles, replacements = catalog.OriginalFileReplacements ?? [], observed, candidate, patches, expected }, PatchImportManifest.Json)));
+        return new(Path.GetFullPath(folder), catalog.ReleaseId ?? catalog.PackageVersion, install.BuildId, profiles.ToArray(), fingerprint, catalog.OriginalFileReplacements ?? [], observed.ToArray(), candidate, patches);
     }
 
     /// <summary>
@@ -233,8 +233,8 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         ValidateJournal(folder, journal);
         if (journal.Next is not null) ValidateScope(journal.Next, assetPackId);
         if (journal.Previous is not null) ValidateScope(journal.Previous, assetPackId);
-        var expected = receipt ?? journal.Next ?? journal.Previous;
-        return expected is null ? null : ReceiptRecovery.WithRecovery(expected);
+        var effective = receipt ?? journal.Next ?? journal.Previous;
+        return effective is null ? null : ReceiptRecovery.WithRecovery(effective);
     }
     private static void ValidateScope(Receipt receipt, string? assetPackId)
     {
@@ -333,7 +333,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         return new HeldMutex(mutex);
     }
     private sealed class HeldMutex(Mutex mutex) : IDisposable { public void Dispose() { mutex.ReleaseMutex(); mutex.Dispose(); } }
-    private void Closed(string folder, IEnumerable<string>? retainedExecutables = null) => GameProcessGuard.RequireClosed(folder, Provider.Catalog, retainedExecutables);
+    private void RequireClosed(string folder, IEnumerable<string>? retainedExecutables = null) => GameProcessGuard.RequireClosed(folder, Provider.Catalog, retainedExecutables);
 
     public ManualInstallation? InspectManualInstallation(string folder)
     {
@@ -354,7 +354,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         var oldReceipt = GetReceipt(folder);
         // Other owners are checked before anything is read for planning, so an asset pack never
         // proceeds over a changed base install.
-        Closed(folder, oldReceipt?.GameExecutables); CheckOtherOwners(folder);
+        RequireClosed(folder, oldReceipt?.GameExecutables); CheckOtherOwners(folder);
         if (Provider.Catalog.ReleaseId is not null && (!ReleaseDocuments.Id(Provider.Catalog.ReleaseId) || !ReleaseDocuments.Id(Provider.Catalog.PatchId) || Provider.Catalog.ReleaseSequence is not { } sequence || !ReleaseDocuments.Sequence(sequence))) throw new InvalidDataException("Invalid package release identity");
         var install = GameScanner.Inspect(folder, Provider.Catalog);
         if (!install.Supported) throw new UserFacingException("ErrorUnsupported");
@@ -425,7 +425,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         // The receipt schema stays as the old receipt had it, and new installs use 2. The baseline
         // records whether a manual install was adopted, so a remove can tell which originals it
         // restores.
-        string normalizedFolder = Path.GetFullPath(folder), version = Provider.Catalog.PackageVersion; string state = "Installed"; var paths = new List<BackupEntry>(); int schema = oldReceipt?.SchemaVersion ?? 2; string gameId = Provider.Catalog.Id; string baseline = oldReceipt?.Baseline ?? (manualBaseline is not null || InspectManualInstallation(folder) is not null ? "pre-existing-dalrivel" : "original-game"); var next = new Receipt(normalizedFolder, version, state, paths, schema, gameId, baseline, Provider.Catalog.ReleaseId, Provider.Catalog.ReleaseSequence, Provider.Catalog.PatchId, [.. new[] { Provider.Catalog.Candidate }.Concat(Provider.Catalog.CompanionProcesses ?? []).Concat(oldReceipt?.GameExecutables ?? []).Distinct(StringComparer.OrdinalIgnoreCase)], Provider.Catalog);
+        string baseline = oldReceipt?.Baseline ?? (manualBaseline is not null || InspectManualInstallation(folder) is not null ? "pre-existing-dalrivel" : "original-game"); var next = new Receipt(Path.GetFullPath(folder), Provider.Catalog.PackageVersion, "Installed", new List<BackupEntry>(), oldReceipt?.SchemaVersion ?? 2, Provider.Catalog.Id, baseline, Provider.Catalog.ReleaseId, Provider.Catalog.ReleaseSequence, Provider.Catalog.PatchId, [.. new[] { Provider.Catalog.Candidate }.Concat(Provider.Catalog.CompanionProcesses ?? []).Concat(oldReceipt?.GameExecutables ?? []).Distinct(StringComparer.OrdinalIgnoreCase)], Provider.Catalog);
         bool operationStarted = false;
         try
         {
@@ -473,8 +473,8 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
             // their originals, or deleted when they had none, and kept as inactive.
             foreach (var entry in entries.Values.Where(e => e.Active && !nextPaths.Contains(e.Path)).ToArray())
             {
-                string original = Original(backup, oldReceipt!, entry.Path), previous = Safe(work, "next/" + entry.Path);
-                if (entry.BeforeHash is not null) { Directory.CreateDirectory(Path.GetDirectoryName(previous)!); File.Copy(original, previous); }
+                string original = Original(backup, oldReceipt!, entry.Path), staged = Safe(work, "next/" + entry.Path);
+                if (entry.BeforeHash is not null) { Directory.CreateDirectory(Path.GetDirectoryName(staged)!); File.Copy(original, staged); }
                 changes.Add(new(entry.Path, HashOrNull(Safe(folder, entry.Path)), entry.BeforeHash)); entries[entry.Path] = entry with { Active = false };
             }
             next = next with { Files = [.. entries.Values] }; ValidateReceipt(folder, next);
@@ -592,9 +592,9 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
             {
                 Hashes = e.Hashes.ToDictionary(p => p.Key, p =>
                 {
-                    int change = journal.Changes.FindIndex(c => c.Path.Equals(p.Key, StringComparison.OrdinalIgnoreCase));
+                    int changeIndex = journal.Changes.FindIndex(c => c.Path.Equals(p.Key, StringComparison.OrdinalIgnoreCase));
                     if (!replacementPaths.Contains(p.Key)) return p.Value;
-                    if (change >= 0) return (change < applied ? journal.Changes[change].NewHash : journal.Changes[change].OldHash) ?? p.Value;
+                    if (changeIndex >= 0) return (changeIndex < applied ? journal.Changes[changeIndex].NewHash : journal.Changes[changeIndex].OldHash) ?? p.Value;
                     return (journal.Previous?.Files.SingleOrDefault(f => f.Active && f.Path.Equals(p.Key, StringComparison.OrdinalIgnoreCase))?.InstalledHash) ?? p.Value;
                 }, StringComparer.OrdinalIgnoreCase)
             }).ToList();
@@ -606,7 +606,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         for (int i = 0; i < journal.Changes.Count; i++)
         {
             var change = journal.Changes[i];
-            Closed(folder, (journal.Next ?? journal.Previous)?.GameExecutables);
+            RequireClosed(folder, (journal.Next ?? journal.Previous)?.GameExecutables);
             // Saved originals are checked again before each change, since they are the only way
             // back.
             foreach (var entry in (journal.Next ?? journal.Previous)!.Files.Where(f => f.BeforeHash is not null))
@@ -643,7 +643,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
     {
         using var _ = Lock(folder);
         var receipt = GetReceipt(folder);
-        Closed(folder, receipt?.GameExecutables);
+        RequireClosed(folder, receipt?.GameExecutables);
         string backup = Safe(folder, Marker);
         // An unfinished journal means the folder state is uncertain. Remove then only recovers it
         // and does not start a new removal.
@@ -682,7 +682,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
         {
             // A game executable may be restarted after preparation. Require it to be closed
             // again before applying another backup or deleting a remaining managed file.
-            Closed(folder, receipt.GameExecutables);
+            RequireClosed(folder, receipt.GameExecutables);
             var change = changes[i];
             string destination = Safe(folder, change.Path);
             if (!Same(HashOrNull(destination), change.OldHash)) throw new UserFacingException("ErrorChangedDuring", change.Path);
@@ -724,7 +724,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
             for (int i = 0; i < journal.Changes.Count; i++)
             {
                 var change = journal.Changes[i];
-                Closed(folder, (journal.Previous?.GameExecutables ?? []).Concat(journal.Next?.GameExecutables ?? []));
+                RequireClosed(folder, (journal.Previous?.GameExecutables ?? []).Concat(journal.Next?.GameExecutables ?? []));
                 string destination = Safe(folder, change.Path);
                 string? current = HashOrNull(destination);
                 if (!Same(current, change.OldHash) && !Same(current, change.NewHash)) throw new UserFacingException("ErrorChangedDuring", change.Path);
@@ -794,7 +794,7 @@ public sealed class FixManager(IPackageProvider provider, AppLog log, Action<str
     private ModSettingsSchema SettingsSchema() { var schema = Provider.Catalog.Settings ?? throw new UserFacingException("SettingsSchemaUnavailable"); schema.Validate(); foreach (var file in schema.Files) if (!Provider.Catalog.Files.Any(f => f.Kind == "configuration-template" && f.Path.Equals(file.Path, StringComparison.OrdinalIgnoreCase))) throw new UserFacingException("SettingsVersionMismatch"); return schema; }
     public void ApplySettings(GameSettingsSnapshot snapshot, IReadOnlyDictionary<string, string> values)
     {
-        string folder = snapshot.Folder; using var registration = Lock(folder); var receipt = GetReceipt(folder); Closed(folder, receipt?.GameExecutables);
+        string folder = snapshot.Folder; using var _ = Lock(folder); var receipt = GetReceipt(folder); RequireClosed(folder, receipt?.GameExecutables);
         var schema = SettingsSchema(); if (snapshot.SchemaId != schema.SchemaId || snapshot.Version != Provider.Catalog.PackageVersion || snapshot.ReleaseId != Provider.Catalog.ReleaseId || receipt?.State != "Installed" || !Provider.Catalog.Matches(receipt)) throw new UserFacingException("SettingsVersionMismatch");
         if (!GameScanner.Inspect(folder, Provider.Catalog).Supported) throw new UserFacingException("ErrorUnsupported");
         var controls = schema.Controls.ToDictionary(c => c.Id); foreach (var value in values) { if (!controls.TryGetValue(value.Key, out var control) || !control.Allows(value.Value)) throw new UserFacingException("SettingsValueInvalid"); }

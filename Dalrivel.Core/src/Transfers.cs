@@ -80,7 +80,7 @@ public sealed class PackageLibrary
             return cached;
         }
         var stage = SafePath.Under(Root, ".dalrivel-stage-" + Guid.NewGuid().ToString("N"));
-        var op = Guid.NewGuid().ToString("N");
+        var operationId = Guid.NewGuid().ToString("N");
         long total = 0;
         Directory.CreateDirectory(stage);
         try
@@ -126,12 +126,12 @@ public sealed class PackageLibrary
             // A destination without package.json is left untouched for inspection instead of being
             // overwritten.
             if (Directory.Exists(destination)) throw new IOException("Incomplete package exists; preserve it for inspection");
-            Directory.Move(stage, destination); log.Write(LogLevel.Info, $"package.ready operationId={op} gameId={source.Catalog.Id} bytes={total}");
+            Directory.Move(stage, destination); log.Write(LogLevel.Info, $"package.ready operationId={operationId} gameId={source.Catalog.Id} bytes={total}");
             return Open(source.Catalog);
         }
         catch (Exception ex)
         {
-            log.Write(LogLevel.Error, "package.failed operationId=" + op + " error=" + ex.GetType().Name);
+            log.Write(LogLevel.Error, "package.failed operationId=" + operationId + " error=" + ex.GetType().Name);
             throw;
         }
         finally
@@ -236,17 +236,17 @@ public static class PackageNotices
                     using var input = provider.Open("package/" + file.Path);
                     using var buffer = new MemoryStream();
                     var chunk = new byte[16 * 1024];
-                    int written;
-                    while ((written = input.Read(chunk)) > 0)
+                    int read;
+                    while ((read = input.Read(chunk)) > 0)
                     {
                         ct.ThrowIfCancellationRequested();
                         // The running total includes notices already accepted from earlier
                         // packages plus those staged from this one, so the 4 MiB limit applies
                         // across the whole game; for example 3 MiB accepted plus 1.5 MiB staged
                         // rejects this package.
-                        if (buffer.Length + written > MaximumDocumentBytes || total + staged.Sum(p => p.Bytes) + buffer.Length + written > MaximumTotalBytes)
+                        if (buffer.Length + read > MaximumDocumentBytes || total + staged.Sum(p => p.Bytes) + buffer.Length + read > MaximumTotalBytes)
                             throw new InvalidDataException("Notice text exceeds limit");
-                        buffer.Write(chunk, 0, written);
+                        buffer.Write(chunk, 0, read);
                     }
                     var bytes = buffer.ToArray();
                     // Notice bytes are hashed here too, because the text is shown without
