@@ -102,7 +102,7 @@ public sealed class DesktopCleanup {
       files[path] = new(root, await Inventory(root, relative, ct));
       ReleaseDocuments.Require(files.Count <= 50_000, "Removal data inventory exceeds its limit");
     }
-    async Task lockOrEmpty(string root, string relative) {
+    async Task addEmptyLock(string root, string relative) {
       var path = SafePath.Under(root, relative);
       if (!File.Exists(path)) return;
       // Only empty lock files are claimed; a lock holding bytes is unexplained and halts planning.
@@ -145,7 +145,7 @@ public sealed class DesktopCleanup {
         PackageLibrary.Verify(new PackageLibrary(root, log).Open(package.Catalog));
         foreach (var file in package.Catalog.Files) await add(root, $"{name}/package/{file.Path}");
         await add(root, $"{name}/package.json");
-        await lockOrEmpty(root, $"{name}.lock");
+        await addEmptyLock(root, $"{name}.lock");
       }
       foreach (var relative in new[] { ".archives", ".app-updates" }) {
         var directory = SafePath.Under(root, relative);
@@ -170,15 +170,15 @@ public sealed class DesktopCleanup {
           // The offset stem.Length + 9 skips the stem and ".invalid-", leaving the GUID suffix.
           foreach (var invalid in Directory.EnumerateFiles(directory, stem + ".invalid-*")) if (Guid.TryParseExact(Path.GetFileName(invalid)[(stem.Length + 9)..], "N", out _)) await add(root, $"{relative}/{Path.GetFileName(invalid)}");
           await add(root, $"{relative}/{stem}.json");
-          await lockOrEmpty(root, $"{relative}/{stem}.lock");
+          await addEmptyLock(root, $"{relative}/{stem}.lock");
         }
       }
       // Also claims root-level hex locks that belong to no package folder, as long as they are
       // empty.
-      foreach (var lockPath in Directory.EnumerateFiles(root, "*.lock")) if (Hex(Path.GetFileNameWithoutExtension(lockPath))) await lockOrEmpty(root, Path.GetFileName(lockPath));
+      foreach (var lockPath in Directory.EnumerateFiles(root, "*.lock")) if (Hex(Path.GetFileNameWithoutExtension(lockPath))) await addEmptyLock(root, Path.GetFileName(lockPath));
       foreach (var relative in new[] { ".archives", ".app-updates" }) {
         if (!Directory.Exists(SafePath.Under(root, relative))) continue;
-        foreach (var lockPath in Directory.EnumerateFiles(SafePath.Under(root, relative), "*.lock")) if (Hex(Path.GetFileNameWithoutExtension(lockPath))) await lockOrEmpty(root, relative + "/" + Path.GetFileName(lockPath));
+        foreach (var lockPath in Directory.EnumerateFiles(SafePath.Under(root, relative), "*.lock")) if (Hex(Path.GetFileNameWithoutExtension(lockPath))) await addEmptyLock(root, relative + "/" + Path.GetFileName(lockPath));
       }
     }
     foreach (var relative in new[] { "preferences.json", "library.json", "managed-installs.json", "dalrivel.log", "dalrivel.log.previous" }) await add(DataRoot, relative);

@@ -32,8 +32,7 @@ public sealed class ManagedInstallIndex
     {
         var index = Under("managed-installs.json");
         if (!File.Exists(index)) return [];
-        var indexInfo = new FileInfo(index);
-        if (indexInfo.Length > 32 * 1024 * 1024) throw new InvalidDataException("Managed install index exceeds its limit");
+        if (new FileInfo(index).Length > 32 * 1024 * 1024) throw new InvalidDataException("Managed install index exceeds its limit");
         var result = JsonStore.Read<ManagedInstall[]>(index);
         // A file of at most 10000 rows is accepted, each with a fully qualified folder and a
         // catalog. Two folders that normalize to the same path make the whole index invalid.

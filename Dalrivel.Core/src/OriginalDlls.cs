@@ -23,12 +23,11 @@ internal static class OriginalDlls {
             {
                 State: "Installed",
                 SchemaVersion: 2,
-                InstalledCatalog: Catalog scopedCatalog,
+                InstalledCatalog: Catalog receiptCatalog,
                 GameId: var scopedGame
             }
-            || scopedGame != catalog.Id || !scopedCatalog.Matches(receipt))
+            || scopedGame != catalog.Id || !receiptCatalog.Matches(receipt))
             return false;
-        Catalog receiptCatalog = scopedCatalog;
         // SingleOrDefault throws when several replacements cover the same path and build.
         OriginalFileReplacement? replacement = receiptCatalog.OriginalFileReplacements?.SingleOrDefault(r =>
             r.Path.Equals(path, StringComparison.OrdinalIgnoreCase) && r.BuildIds.Contains(edition.BuildId));

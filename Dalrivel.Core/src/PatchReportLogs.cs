@@ -14,7 +14,7 @@ public static class PatchReportLogs
     {
         var recent = new List<ProblemReportLog>();
         // Total budget of 1 MiB across all collected logs, shared in discovery order.
-        var remaining = 1024 * 1024;
+        var remaining = ProblemReportDraft.MaxLogBytes;
         // Only logs beside the installed runtime's libraries can accompany its problem report.
         foreach (var directory in installed.Files.Where(f => f.Path.EndsWith(".dll", System.StringComparison.OrdinalIgnoreCase))
                      .Select(f => Path.GetDirectoryName(f.Path.Replace('/', Path.DirectorySeparatorChar)) ?? "")

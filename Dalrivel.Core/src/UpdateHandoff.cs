@@ -29,8 +29,7 @@ public sealed class UpdateHandoff(string dataDirectory)
 			current.Id, current.StartTime.ToUniversalTime().Ticks, DateTimeOffset.UtcNow);
 		Validate(request);
 		System.IO.Directory.CreateDirectory(Folder);
-		string final = PathFor(request.OperationId, ".json");
-		using FileStream stream = new(final, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+		using FileStream stream = new(PathFor(request.OperationId, ".json"), FileMode.CreateNew, FileAccess.Write, FileShare.None);
 		JsonSerializer.Serialize(stream, request, PatchImportManifest.Json);
 		stream.Flush(true);
 		return request;
